@@ -132,13 +132,13 @@ namespace OrionIntegration.Controllers
                 var config = this.ConfigManager.GetCurrentConfigClone();
                 // Both lists are replaced wholesale. Groups that are not sent are removed, not
                 // merged with stored ones.
-                config.EventRules = rules?.EventRules.Select(chr => new GeneralRule<Configuration.EventRule>(
+                config.EventRules = rules?.EventRules.Select(chr => new Configuration.GeneralRule<Configuration.EventRule>(
                     chr.Marker,
                     chr.Rules?
                         .Select(this.GetEventRule)
                         .ToList())).ToList();
 
-                config.ActionRules = rules?.ActionRules.Select(chr => new GeneralRule<Configuration.ActionRule>(
+                config.ActionRules = rules?.ActionRules.Select(chr => new Configuration.GeneralRule<Configuration.ActionRule>(
                     chr.Marker, 
                     chr.Rules?
                         .Select(this.GetActionRule)

@@ -11,7 +11,7 @@ namespace OrionIntegration.Services;
 public class EventsStreamWriter(
     HttpContext httpContext,
     IEventsPusher eventsPusher)
-    : IEventStreamWriter
+    : IEventStreamWriter, IDisposable
 {
     private IEventsPusher EventsPusher { get; } = eventsPusher ?? throw new ArgumentNullException(nameof(eventsPusher));
     

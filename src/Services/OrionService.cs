@@ -75,9 +75,13 @@ namespace OrionIntegration.Services
                 // to extend a null token, and that failure turns the timer off.
                 InitializeTokenTimer();
                 _token = await ConnectWithToken(settings.Login, settings.Password);
-                // A null or empty token counts as a failed login even though the client and the
-                // watcher stay up.
-                return !(_token == null || _token == "");
+                // A null or empty token counts as a failed login, and the connection is dropped.
+                if (_token == null || _token == "")
+                {
+                    Disconnect();
+                    return false;
+                }
+                return true;
             }
             catch (Exception)
             {

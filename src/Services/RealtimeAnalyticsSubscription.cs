@@ -12,6 +12,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
+using AnalyticsEvent = OrionIntegration.Types.AnalyticsEvent;
 
 namespace OrionIntegration.Services
 {
