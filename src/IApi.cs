@@ -38,7 +38,7 @@ namespace OrionIntegration
         /// </summary>
         internal static WebApplication CreateApplication(Action<IServiceCollection>? configureServices = null)
         {
-            var builder = WebApplication.CreateBuilder();
+            var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ApplicationName = typeof(Api).Assembly.GetName().Name });
             var services = builder.Services;
 
             services.AddSingleton<AppConfiguration>();

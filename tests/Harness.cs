@@ -69,6 +69,28 @@ public sealed class BackEnd : IAsyncDisposable
         return client;
     }
 
+    /// <summary>
+    /// Connects the access-control stand-in through the route and waits for the status.
+    /// </summary>
+    public async Task ConnectOrionAsync(StandInHost standIn, string password = "orion123")
+    {
+        var response = await Admin.PostAsJsonAsync("api/orion/connect",
+            new { Host = "127.0.0.1", Port = standIn.Port.ToString(), Login = "admin", Password = password });
+        response.EnsureSuccessStatusCode();
+        await Wait.UntilAsync(async () => await Admin.GetFromJsonAsync<bool>("api/orion/status"));
+    }
+
+    /// <summary>
+    /// Connects the analytics stand-in through the route and waits for its channels.
+    /// </summary>
+    public async Task ConnectAnalyticsAsync(StandInHost standIn)
+    {
+        var response = await Admin.PostAsJsonAsync("api/analytics/connect",
+            new { Host = "127.0.0.1", Port = standIn.Port.ToString(), Login = "admin", Password = "admin" });
+        response.EnsureSuccessStatusCode();
+        await Wait.UntilAsync(async () => (await Admin.GetStringAsync("api/analytics/channels")).Contains("/cam/"));
+    }
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();
@@ -99,7 +121,9 @@ public sealed class StandInHost : IAsyncDisposable
     {
         Port = port;
         _app = StandIn.StandInServer.Build(["--urls", $"http://127.0.0.1:{port}", "--data", "data.json", "--Logging:LogLevel:Default=None"]);
+        // The analytics stand-in's own credentials, for reading what it keeps.
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
+        Http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:admin")));
     }
 
     public static async Task<StandInHost> StartAsync(int port = 0)
