@@ -55,8 +55,8 @@ namespace OrionIntegration.Services
                 Checker = new OrionStatusChecker();
                 // The first reachability probe decides the result. A false probe disconnects at
                 // once, so no timer or watcher is left running.
-                IsConnected = await Checker.ConnectAndCheckAsync(GetReplServiceAsync).ConfigureAwait(false);
-                if (!IsConnected)
+                var isReachable = await Checker.ConnectAndCheckAsync(GetReplServiceAsync).ConfigureAwait(false);
+                if (!isReachable)
                 {
                     Disconnect();
                     return false;
@@ -68,19 +68,21 @@ namespace OrionIntegration.Services
                 }
                 // Started without awaiting, so the watcher runs in the background for as long as
                 // the connection lasts. When it ends for any reason, CheckAsync disconnects.
-                CheckAsync(Checker, IsConnected).GetAwaiter();
+                CheckAsync(Checker, isReachable).GetAwaiter();
                  
                 
                 // The timer is armed before the token arrives. A tick that comes first would try
                 // to extend a null token, and that failure turns the timer off.
                 InitializeTokenTimer();
                 _token = await ConnectWithToken(settings.Login, settings.Password);
-                // A null or empty token counts as a failed login, and the connection is dropped.
+                // A null or empty token counts as a failed login, and the connection is dropped;
+                // only a login makes the service connected.
                 if (_token == null || _token == "")
                 {
                     Disconnect();
                     return false;
                 }
+                IsConnected = true;
                 return true;
             }
             catch (Exception)

@@ -154,11 +154,17 @@ public class ServerProvider : IServerProvider
         }
     }
 
+    /// <summary>
+    /// Deletes the person on the servers that hold it; person ids are each server's own.
+    /// </summary>
     public async Task DeletePersonAsync(ModifyObjectRequest modifyObjectRequest, CancellationToken cancellationToken)
     {
         foreach (var server in ConnectedAnalyticsServers())
         {
-            await server.DeletePersonAsync(modifyObjectRequest, cancellationToken).ConfigureAwait(false);
+            if (await server.GetPersonAsync(modifyObjectRequest.ObjectID, cancellationToken).ConfigureAwait(false) != null)
+            {
+                await server.DeletePersonAsync(modifyObjectRequest, cancellationToken).ConfigureAwait(false);
+            }
         }
     }
 

@@ -3,14 +3,11 @@ namespace OrionIntegration.Types;
 /// <summary>
 /// Request and response models of the access-control, analytics and video routes.
 /// </summary>
-public class OrionSettings
+/// <summary>
+/// The access-control server's address and credentials, in the same form as the other servers'.
+/// </summary>
+public class OrionSettings : ServerSettings
 {
-    public string? Host { get; set; }
-    public string? Port { get; set; }
-    public string? Login { get; set; }
-    public string? Password { get; set; }
-    public bool IsConnected { get; set; }
-    public bool IsConnecting { get; set; }
 }
 
 public class Credentials
