@@ -70,6 +70,7 @@ public class FaceConfirmedAccessTests
         await RequestAccessAsync(standIn, channel: 2, facePerson: 1, requestPerson: 1);
 
         await Wait.UntilAsync(async () => (await CommandsAsync(standIn)).Length == 2, seconds: 30);
-        Assert.Equal(new[] { 9, 9 }, await CommandsAsync(standIn));
+        var commands = await standIn.Http.GetFromJsonAsync<JsonElement[]>("orion/commands");
+        Assert.Equal(new[] { $"9:{Door}", $"9:{Door}" }, commands.Select(c => $"{c.GetProperty("Command")}:{c.GetProperty("Items")[0].GetProperty("ItemId")}"));
     }
 }

@@ -221,7 +221,7 @@ public class EventSource : IEventSource
                 }
 
                 // Timeout 
-                var denyResponse = await OrionService.DenyAsync(orionEvent.ItemId, orionEvent.ComputerId, orionEvent.PersonId);
+                var denyResponse = await OrionService.DenyAsync(orionEvent.AccessPointId, orionEvent.ComputerId, orionEvent.PersonId);
 
                 if (denyResponse.Error is not null)
                 {
@@ -232,7 +232,7 @@ public class EventSource : IEventSource
             {
                 Logger.LogError("Не удалось отправить подтверждение доступа Ориону! " + exception.Message);
 
-                var denyResponse = await OrionService.DenyAsync(orionEvent.ItemId, orionEvent.ComputerId, orionEvent.PersonId);
+                var denyResponse = await OrionService.DenyAsync(orionEvent.AccessPointId, orionEvent.ComputerId, orionEvent.PersonId);
 
                 if (denyResponse.Error is not null)
                 {
