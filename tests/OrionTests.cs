@@ -51,6 +51,12 @@ public class OrionTests
         await using var standIn = await StandInHost.StartAsync();
         await using var backEnd = await BackEnd.StartAsync();
 
+        // A body that binds to null is refused before a connector starts, and the back end goes on.
+        var refused = await backEnd.Admin.PostAsync("api/orion/connect", new StringContent("null", null, "application/json"));
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.StartsWith("Не удалось установить соединение с Орионом", await refused.Content.ReadAsStringAsync());
+        Assert.False(await StatusAsync(backEnd));
+
         await backEnd.ConnectOrionAsync(standIn);
         Assert.True(await backEnd.Admin.GetFromJsonAsync<bool>("api/orion/connection"));
 

@@ -30,8 +30,8 @@ public class OrionIntegrationController : ControllerBase
     }
     
     /// <summary>
-    /// The body is passed to the provider as is. A missing or malformed body can bind to null, and
-    /// what happens then is left to the provider; any exception it throws becomes a 400.
+    /// The body is passed to the provider as is. A missing or malformed body can bind to null, which
+    /// the provider refuses; any exception it throws becomes a 400.
     /// </summary>
     [HttpPost("connect")]
     public IActionResult ConnectOrion([FromBody] OrionSettings orionSettings)

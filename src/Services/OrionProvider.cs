@@ -36,6 +36,7 @@ public class OrionProvider : IOrionProvider
     /// <inheritdoc />
     public void Connect(OrionSettings orionSettings)
     {
+        ArgumentNullException.ThrowIfNull(orionSettings);
         // Every call creates a new connector and overwrites the old one without disposing it, so
         // Disconnect should be called before connecting again.
         Connector = new AutoRetryOrionConnector(OrionService, EventsPusher, EventSource, Logger);
