@@ -1,6 +1,5 @@
 // Stand-in for the face-recognition analytics server: server info, logins, channels, persons,
 // storage and a live face-event stream, all under /analytics/.
-using System.Text;
 using System.Text.Json.Nodes;
 using NetVideo.Analytics.SDK;
 using Newtonsoft.Json;
@@ -45,18 +44,9 @@ public static class AnalyticsStandIn
             var header = request.Headers.Authorization.ToString();
             if (string.IsNullOrEmpty(header))
                 return Access.None;
-            if (header.StartsWith("Basic "))
-            {
-                try
-                {
-                    var pair = Encoding.UTF8.GetString(Convert.FromBase64String(header[6..].Trim()));
-                    return pair == $"{login}:{password}" ? Access.Granted : Access.Refused;
-                }
-                catch (FormatException)
-                {
-                    return Access.Refused;
-                }
-            }
+            var pair = StandInServer.BasicPair(header);
+            if (pair != null)
+                return pair == $"{login}:{password}" ? Access.Granted : Access.Refused;
             if (bearerAllowed && header.StartsWith("Bearer "))
                 lock (sync)
                     return tokens.Contains(header[7..].Trim()) ? Access.Granted : Access.Refused;

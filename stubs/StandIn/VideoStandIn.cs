@@ -1,6 +1,5 @@
 // Stand-in for the video server: serves its settings, version, channels, user events and macros from the
 // "video" data section under /netvideo/..., checking the login and password it was given.
-using System.Text;
 using System.Text.Json.Nodes;
 
 namespace StandIn;
@@ -14,20 +13,7 @@ public static class VideoStandIn
         var settings = new JsonObject { ["inn"] = (string)data["inn"], ["caption"] = (string)data["caption"] };
 
         bool Authorized(HttpRequest request)
-        {
-            var header = request.Headers.Authorization.ToString();
-            if (!header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
-                return false;
-            try
-            {
-                var pair = Encoding.UTF8.GetString(Convert.FromBase64String(header[6..].Trim()));
-                return pair == login + ":" + password;
-            }
-            catch (FormatException)
-            {
-                return false;
-            }
-        }
+            => StandInServer.BasicPair(request.Headers.Authorization.ToString()) == login + ":" + password;
 
         IResult Json(JsonNode node) => Results.Text(node?.ToJsonString() ?? "null", "application/json");
 
