@@ -104,7 +104,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public async Task UsersAreStoredEncryptedAndReplacedAtOnce()
+    public async Task UsersAreStoredEncryptedReadWithoutPasswordsAndReplacedAtOnce()
     {
         await using var backEnd = await BackEnd.StartAsync();
         var users = new[] { new User { Login = "ext1", Password = "Pass-One" }, new User { Login = "ext2", Password = "Pass-Two" } };
@@ -115,7 +115,13 @@ public class SettingsTests
         Assert.Contains("ext2", file);
         Assert.DoesNotContain("Pass-One", file);
         Assert.DoesNotContain("Pass-Two", file);
-        Assert.Equal(JsonSerializer.Serialize(users), JsonSerializer.Serialize(await backEnd.Admin.GetFromJsonAsync<User[]>("api/settings/users")));
+        var read = await backEnd.Admin.GetFromJsonAsync<User[]>("api/settings/users");
+        Assert.Equal(["ext1:", "ext2:"], read.Select(u => $"{u.Login}:{u.Password}"));
+
+        // The list as read, saved again with one user more, keeps the stored passwords.
+        (await backEnd.Admin.PostAsJsonAsync("api/settings/users/update", read.Append(new User { Login = "ext3", Password = "Pass-Three" }))).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.OK, await AuthAsync(backEnd.Client("ext1", "Pass-One")));
+        Assert.Equal(HttpStatusCode.OK, await AuthAsync(backEnd.Client("ext2", "Pass-Two")));
 
         (await backEnd.Admin.PostAsJsonAsync("api/settings/users/update", new[] { new User { Login = "ext3", Password = "Pass-Three" } })).EnsureSuccessStatusCode();
         Assert.Equal(HttpStatusCode.OK, await AuthAsync(backEnd.Client("ext3", "Pass-Three")));

@@ -192,12 +192,12 @@ public class SettingsController : ControllerBase
             var newServerSettings = new OrionIntegration.Configuration.ServerSettings(oldServerSettings.Host, oldServerSettings.Port, credentials.Login, credentials.Password);
             backendConfig.AnalyticServers.Remove(oldServerSettings);
             backendConfig.AnalyticServers.Add(newServerSettings);
-            ServerProvider.DisconnectServer(Marker.ForServer("nva", oldServerSettings.Host, oldServerSettings.Port));
 
             if (!ConfigManager.TryUpdate(backendConfig))
             {
                 return BadRequest("Не удалось обновить файл конфигурации");
             }
+            ServerProvider.DisconnectServer(Marker.ForServer("nva", oldServerSettings.Host, oldServerSettings.Port));
 
             var server = ServerProvider.AddServer(new ServerSettings { Host = oldServerSettings.Host, Port = oldServerSettings.Port.ToString(), Login = credentials.Login, Password = credentials.Password }, "nva");
             if (server == null)
@@ -339,7 +339,7 @@ public class SettingsController : ControllerBase
     [HttpPost("channel-binders/update")]
     public async Task<IActionResult> UpdateChannelBinders([FromBody] IReadOnlyList<ChannelBinder> binders)
     {
-        if (binders == null || binders.Count == 0)
+        if (binders == null)
         {
             return Ok();
         }
@@ -400,8 +400,7 @@ public class SettingsController : ControllerBase
             {
                 result = users.Select(x => new User
                 {
-                    Login = x.Login,
-                    Password = x.Password
+                    Login = x.Login
                 }).ToList();
             }
 
@@ -425,7 +424,10 @@ public class SettingsController : ControllerBase
 
             var backendConfig = ConfigManager.GetCurrentConfigClone();
 
-            backendConfig.ExternalUsers = users.Select(x => new OrionIntegration.Configuration.User(x.Login, x.Password)).ToList();
+            // The list is read without passwords, so a user sent back without one keeps the stored one.
+            var storedUsers = backendConfig.ExternalUsers;
+            backendConfig.ExternalUsers = users.Select(x => new OrionIntegration.Configuration.User(x.Login,
+                x.Password ?? storedUsers?.FirstOrDefault(u => u.Login == x.Login)?.Password)).ToList();
 
             if (!ConfigManager.TryUpdate(backendConfig))
             {
