@@ -154,14 +154,21 @@ public class AnalyticsTests
         await backEnd.ConnectOrionAsync(standIn);
         await backEnd.ConnectAnalyticsAsync(standIn);
         var persons = await backEnd.Admin.GetStringAsync("api/orion/persons");
+        // Persons added to the analytics server outside: one without a class source, one of another
+        // source whose data reads as access-control id 1.
+        (await standIn.Http.PostAsJsonAsync("analytics/persons", new { LastName = "Без источника" })).EnsureSuccessStatusCode();
+        (await standIn.Http.PostAsJsonAsync("analytics/persons",
+            new { LastName = "Чужой", ClassSource = new { SourceName = "other", SourceData = BitConverter.GetBytes(1) } })).EnsureSuccessStatusCode();
 
         async Task<JsonElement[]> PostAndReadAsync()
         {
             (await backEnd.Admin.PostAsync("api/analytics/persons", new StringContent(persons, null, "application/json"))).EnsureSuccessStatusCode();
-            var stored = await standIn.Http.GetFromJsonAsync<JsonElement[]>("analytics/persons");
-            Assert.Equal([1, 2], stored.Select(p => BitConverter.ToInt32(
+            var stored = (await standIn.Http.GetFromJsonAsync<JsonElement[]>("analytics/persons"))
+                .ToLookup(p => p.GetProperty("ClassSource") is { ValueKind: JsonValueKind.Object } source && source.GetProperty("SourceName").GetString() == "orion");
+            Assert.Equal(["Без источника", "Чужой"], stored[false].Select(p => p.GetProperty("LastName").GetString()));
+            Assert.Equal([1, 2], stored[true].Select(p => BitConverter.ToInt32(
                 p.GetProperty("ClassSource").GetProperty("SourceData").GetBytesFromBase64())).Order());
-            return stored;
+            return stored[true].ToArray();
         }
 
         var first = await PostAndReadAsync();

@@ -97,8 +97,9 @@ public class AnalyticsServerController : ControllerBase
             foreach (var person in personsWithPhoto)
             {
                 // Matching uses the four-byte id that Convert stores in ClassSource, so a person
-                // uploaded again replaces the earlier copy and is not duplicated.
-                var matchedPerson = allOrionPersons.FirstOrDefault(x => Parse(x) == person.Id);
+                // uploaded again replaces the earlier copy and is not duplicated; persons of other
+                // sources are left alone.
+                var matchedPerson = allOrionPersons.FirstOrDefault(x => x.ClassSource?.SourceName == ClassSourceName && Parse(x) == person.Id);
                 if (matchedPerson != null)
                     await ServerProvider.DeletePersonAsync(new ModifyObjectRequest {ObjectID = matchedPerson.PersonID}, Aborted);
                 // A failure part way through returns BadRequest, but the people already processed
@@ -130,8 +131,8 @@ public class AnalyticsServerController : ControllerBase
     }
 
     /// <summary>
-    /// Reads the first four bytes of SourceData; fewer than four bytes throws, and every stored
-    /// person must carry this class source.
+    /// Reads the first four bytes of SourceData; fewer than four bytes throws, so it is called only
+    /// for persons of this class source.
     /// </summary>
     private static int Parse(PersonData person)
     {

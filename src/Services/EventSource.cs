@@ -208,10 +208,9 @@ public class EventSource : IEventSource
                                 Logger.LogError(ErrorHelper.GetError(confirmResponse, "Не удалось отправить подтверждение доступа Ориону"));
                             }
 
-                            // After one confirmation every stored analytics event is removed,
-                            // including events that other pending requests might still have
-                            // matched.
-                            AnalyticsEvents.Clear();
+                            // The matched analytics event is used up; the others stay for other
+                            // pending requests.
+                            AnalyticsEvents.TryRemove(analyticsEvent.Key, out _);
                             return;
                         }
                     }
@@ -285,8 +284,9 @@ public class EventSource : IEventSource
 
             var person = await analyticsServer.GetPersonAsync(faceIdentifiedEvent.PersonID, token);
 
-            // A person with no ClassSource cannot be matched to a card holder, so the check fails.
-            if (person.ClassSource is null)
+            // A person with no ClassSource, or one added from another source, cannot be matched to a
+            // card holder, so the check fails.
+            if (person.ClassSource?.SourceName != "orion")
                 return false;
 
             return Parse(person) == personID;
@@ -337,6 +337,7 @@ public class EventSource : IEventSource
 
     public void Dispose()
     {
+        _cts.Cancel();
         _timer.Elapsed -= TimerOnElapsed;
         _timer.Stop();
         _timer.Dispose();
@@ -354,5 +355,7 @@ public class EventSource : IEventSource
             // straight away because _servers is null.
             _servers = null;
         }
+
+        _cts.Dispose();
     }
 }
