@@ -126,9 +126,13 @@ public sealed class StandInHost : IAsyncDisposable
         Http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:admin")));
     }
 
-    public static async Task<StandInHost> StartAsync(int port = 0)
+    /// <summary>
+    /// configure may add middleware in front of the stand-in's routes.
+    /// </summary>
+    public static async Task<StandInHost> StartAsync(int port = 0, Action<WebApplication> configure = null)
     {
         var host = new StandInHost(port == 0 ? BackEnd.FreePort() : port);
+        configure?.Invoke(host._app);
         await host._app.StartAsync();
         return host;
     }

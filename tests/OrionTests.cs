@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
 using Orion;
 using OrionIntegration.Services;
 using OrionIntegration.Types;
@@ -63,6 +64,37 @@ public class OrionTests
         (await backEnd.Admin.PostAsync("api/orion/disconnect", null)).EnsureSuccessStatusCode();
         Assert.False(await StatusAsync(backEnd));
         Assert.False(await backEnd.Admin.GetFromJsonAsync<bool>("api/orion/connection"));
+    }
+
+    [Fact]
+    public async Task DisconnectWhileLoggingInLeavesTheServiceDisconnected()
+    {
+        var asked = new TaskCompletionSource();
+        var answer = new TaskCompletionSource();
+        var answered = new TaskCompletionSource();
+        await using var standIn = await StandInHost.StartAsync(configure: app => app.Use(async (context, next) =>
+        {
+            var login = context.Request.Path.Value.EndsWith("GetLoginToken");
+            if (login)
+            {
+                asked.TrySetResult();
+                await answer.Task;
+            }
+            await next();
+            if (login)
+                answered.TrySetResult();
+        }));
+        await using var backEnd = await BackEnd.StartAsync();
+
+        (await backEnd.Admin.PostAsJsonAsync("api/orion/connect",
+            new { Host = "127.0.0.1", Port = standIn.Port.ToString(), Login = "admin", Password = "orion123" })).EnsureSuccessStatusCode();
+        await asked.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        (await backEnd.Admin.PostAsync("api/orion/disconnect", null)).EnsureSuccessStatusCode();
+        answer.SetResult();
+        await answered.Task.WaitAsync(TimeSpan.FromSeconds(20));
+
+        await Task.Delay(1000);
+        Assert.False(await StatusAsync(backEnd));
     }
 
     [Fact]

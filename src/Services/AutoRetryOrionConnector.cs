@@ -72,7 +72,7 @@ internal class AutoRetryOrionConnector : NotifyObject, IOrionConnector
         // Settings are kept so a later drop can reconnect with the same settings from the property
         // handler.
         OrionSettings = settings ?? throw new ArgumentNullException();
-        _isConnecting = true;
+        IsConnecting = true;
         EventsPusher.Process(new ServerEvent
         {
             Orion = new OrionServerEvent
@@ -93,7 +93,7 @@ internal class AutoRetryOrionConnector : NotifyObject, IOrionConnector
                 var isConnected = await ConnectAsync(globalCancellation).ConfigureAwait(false);
                 if (isConnected)
                 {
-                    _isConnecting = false;
+                    IsConnecting = false;
                     // The event source starts only after Orion connects, and it starts again on
                     // every reconnect.
                     EventSource.Start();
@@ -129,12 +129,19 @@ internal class AutoRetryOrionConnector : NotifyObject, IOrionConnector
             throw new ArgumentNullException();
         }
 
-        return await OrionService.TryConnectAsync(OrionSettings).ConfigureAwait(false);
+        var isConnected = await OrionService.TryConnectAsync(OrionSettings).ConfigureAwait(false);
+        // An attempt that ends after Dispose drops its connection, so nothing starts after it.
+        if (isConnected && cancellationToken.IsCancellationRequested)
+        {
+            OrionService.Disconnect();
+            cancellationToken.ThrowIfCancellationRequested();
+        }
+        return isConnected;
     }
 
     public void Dispose()
     {
-        _isConnecting = false;
+        IsConnecting = false;
         // _isConnecting is cleared and cancellation requested before Disconnect, so the resulting
         // IsConnected change does not start a new loop.
         _cancellation.Cancel();
