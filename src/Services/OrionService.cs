@@ -51,6 +51,8 @@ namespace OrionIntegration.Services
                     _tokenTimer.Enabled = false;
                 }
                 var endPointAddress = new System.ServiceModel.EndpointAddress($"http://{settings.Host}:{settings.Port}/soap/IOrionPro");
+                // The watcher of an earlier connection stops before the new one starts.
+                Checker?.Dispose();
                 Client = new OrionProClient(OrionProClient.EndpointConfiguration.IOrionProPort, endPointAddress);
                 Checker = new OrionStatusChecker();
                 // The first reachability probe decides the result. A false probe disconnects at
@@ -67,7 +69,8 @@ namespace OrionIntegration.Services
                     throw new Exception("Checker == null");
                 }
                 // Started without awaiting, so the watcher runs in the background for as long as
-                // the connection lasts. When it ends for any reason, CheckAsync disconnects.
+                // the connection lasts. When it ends for any reason, CheckAsync disconnects, unless
+                // a later connection has replaced its checker.
                 CheckAsync(Checker, isReachable).GetAwaiter();
                  
                 
@@ -85,15 +88,17 @@ namespace OrionIntegration.Services
                 IsConnected = true;
                 return true;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Logger.LogError(e.Message);
+                Disconnect();
                 return false;
             }
         }
         
         /// <summary>
-        /// The finally block always drops the connection, whether the watcher stops because a probe
-        /// failed, because it was cancelled, or because it threw.
+        /// The finally block drops the connection while this checker is the current one, whether the
+        /// watcher stops because a probe failed, because it was cancelled, or because it threw.
         /// </summary>
         private async Task CheckAsync(OrionStatusChecker checker, bool status)
         {
@@ -103,13 +108,14 @@ namespace OrionIntegration.Services
             }
             finally
             {
-                Disconnect();
+                if (Checker == checker)
+                    Disconnect();
             }
         }
         
         /// <summary>
         /// Safe to call more than once. The Checker dispose cancels the pending delay in the
-        /// watcher, which then calls this method again through its finally block.
+        /// watcher, which may then call this method again through its finally block.
         /// </summary>
         public void Disconnect()
         {
@@ -222,7 +228,9 @@ namespace OrionIntegration.Services
 
         public async Task<OrionResponse<TEvent[]>> GetConfirmationEventsAsync(int timeoutSec)
         {
-            if (Client == null)
+            // The client is taken once, so a disconnect while the time is awaited can't null it.
+            var client = Client;
+            if (client == null)
                 return new OrionResponse<TEvent[]>(null, "Орион не подключен");
             // Server time is used so that the window does not depend on the local clock. When the
             // time call fails, Result still holds the value the response was built with.
@@ -234,20 +242,21 @@ namespace OrionIntegration.Services
             // Only events of type 34 are requested, which the constant names as events waiting for
             // confirmation.
             var eventType = new TEventType { Id = (int)ConfirmationWaitingEventId };
-            var response = await Client.GetEventsAsync(endTime, begTime, new []{eventType},
+            var response = await client.GetEventsAsync(endTime, begTime, new []{eventType},
                 0, 0, null, null, null, null, _token);
             return new OrionResponse<TEvent[]>(response.@return.OperationResult, response.@return.ServiceError?.InnerExceptionMessage);
         }
         
         public async Task<OrionResponse<TEvent[]>> GetAllEventsAsync(int timeoutSec)
         {
-            if (Client == null)
+            var client = Client;
+            if (client == null)
                 return new OrionResponse<TEvent[]>(null, "Орион не подключен");
             var serverTime = await GetServerTimeAsync();
             var endTime = serverTime.Result - TimeSpan.FromSeconds(timeoutSec);
             var begTime = serverTime.Result;
             // A null type filter asks for events of every type in the window.
-            var response = await Client.GetEventsAsync(endTime, begTime, null,
+            var response = await client.GetEventsAsync(endTime, begTime, null,
                 0, 0, null, null, null, null, _token);
             return new OrionResponse<TEvent[]>(response.@return.OperationResult, response.@return.ServiceError?.InnerExceptionMessage);
         }
