@@ -25,6 +25,8 @@ public class OrionEventLogService : IHostedService, IDisposable
 
     private ConcurrentDictionary<string, Orion.TEvent> Events { get; set; } = new();
 
+    private readonly CancellationTokenSource _stopping = new();
+
     public OrionEventLogService(IEventsPusher eventsPusher, IOrionService orionService,
         ILogger<OrionEventLogService> logger)
     {
@@ -64,14 +66,15 @@ public class OrionEventLogService : IHostedService, IDisposable
     public Task StartAsync(CancellationToken cancellationToken)
     {
         // Polling starts in the background so StartAsync returns at once and host startup is not
-        // held up.
-        _ = Task.Run(async () => { await StartEventReceiving(cancellationToken); }, cancellationToken);
+        // held up; it runs until StopAsync.
+        _ = Task.Run(async () => { await StartEventReceiving(_stopping.Token); }, cancellationToken);
 
         return Task.CompletedTask;
     }
 
     public Task StopAsync(CancellationToken cancellationToken)
     {
+        _stopping.Cancel();
         return Task.CompletedTask;
     }
 
@@ -123,5 +126,6 @@ public class OrionEventLogService : IHostedService, IDisposable
     public void Dispose()
     {
         _eventClearingTimer?.Dispose();
+        _stopping.Dispose();
     }
 }

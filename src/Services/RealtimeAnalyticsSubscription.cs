@@ -39,6 +39,7 @@ namespace OrionIntegration.Services
             AnalyticsServer analyticsServer, Microsoft.Extensions.Logging.ILogger logger, CancellationToken serverDisconnected)
         {
             Logger = logger ?? throw new ArgumentNullException(nameof(logger));
+            _eventLogger = logger;
             _analyticsServer = analyticsServer ?? throw new ArgumentNullException(nameof(analyticsServer));
 
             _serverDisconnected = serverDisconnected;
