@@ -44,7 +44,8 @@ namespace OrionIntegration.Configuration
             ConfigFileName = Path.Combine(folder, "server_config.json");
             BackupConfigFileName = Path.Combine(folder, "server_config_backup.json");
 
-            TryLoad();
+            if (!TryLoad())
+                throw new InvalidOperationException($"Configuration file '{ConfigFileName}' could not be loaded");
         }
 
         private readonly object _syncRoot = new object();

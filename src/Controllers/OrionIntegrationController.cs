@@ -136,15 +136,15 @@ public class OrionIntegrationController : ControllerBase
 
     /// <summary>
     /// Builds the option label from the description, adding the comments in parentheses only when
-    /// they are not the empty string. For example, Description "Door opened" with Comments "forced"
-    /// gives "Door opened (forced)". A null Comments is not equal to "", so it produces " ()".
+    /// they are neither null nor empty. For example, Description "Door opened" with Comments "forced"
+    /// gives "Door opened (forced)".
     /// </summary>
     static OptionType Convert(OrionEventType eventType)
     {
         return new OptionType
         {
             Id = eventType.Id,
-            Name = eventType.Description + (eventType.Comments == "" ? "" : $" ({eventType.Comments})") 
+            Name = eventType.Description + (string.IsNullOrEmpty(eventType.Comments) ? "" : $" ({eventType.Comments})") 
         };
     }
         
