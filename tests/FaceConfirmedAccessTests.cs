@@ -49,8 +49,12 @@ public class FaceConfirmedAccessTests
             EventTypeId = 34, ItemId = reader, ItemType = "READER", AccessPointId = door, ComputerId = 1, PersonId = requestPerson
         })).EnsureSuccessStatusCode();
 
-    private static async Task<int[]> CommandsAsync(StandInHost standIn) =>
-        (await standIn.Http.GetFromJsonAsync<JsonElement[]>("orion/commands")).Select(c => c.GetProperty("Command").GetInt32()).ToArray();
+    /// <summary>
+    /// The commands the stand-in was sent, each as "command:item".
+    /// </summary>
+    private static async Task<string[]> CommandsAsync(StandInHost standIn) =>
+        (await standIn.Http.GetFromJsonAsync<JsonElement[]>("orion/commands"))
+            .Select(c => $"{c.GetProperty("Command")}:{c.GetProperty("Items")[0].GetProperty("ItemId")}").ToArray();
 
     [Fact]
     public async Task SamePersonAtBoundCameraConfirmsAccessPoint()
@@ -83,8 +87,7 @@ public class FaceConfirmedAccessTests
         await RequestAsync(standIn, requestPerson: 1, Reader, Door);
 
         await Wait.UntilAsync(async () => (await CommandsAsync(standIn)).Length == 3, seconds: 30);
-        var commands = await standIn.Http.GetFromJsonAsync<JsonElement[]>("orion/commands");
-        Assert.Equal(new[] { $"9:{Door}", $"9:{Door}", $"9:{Door}" }, commands.Select(c => $"{c.GetProperty("Command")}:{c.GetProperty("Items")[0].GetProperty("ItemId")}"));
+        Assert.Equal(new[] { $"9:{Door}", $"9:{Door}", $"9:{Door}" }, await CommandsAsync(standIn));
     }
 
     [Fact]
@@ -106,7 +109,6 @@ public class FaceConfirmedAccessTests
         await RequestAsync(standIn, requestPerson: 2, reader: 111, door: 202);
 
         await Wait.UntilAsync(async () => (await CommandsAsync(standIn)).Length == 2, seconds: 30);
-        var commands = await standIn.Http.GetFromJsonAsync<JsonElement[]>("orion/commands");
-        Assert.Equal(new[] { $"8:{Door}", "8:202" }, commands.Select(c => $"{c.GetProperty("Command")}:{c.GetProperty("Items")[0].GetProperty("ItemId")}"));
+        Assert.Equal(new[] { $"8:{Door}", "8:202" }, await CommandsAsync(standIn));
     }
 }

@@ -22,7 +22,7 @@ public class AnalyticsServerController : ControllerBase
 
     private CancellationToken Aborted => HttpContext.RequestAborted;
 
-    private const string ClassSourceName = "orion";
+    internal const string ClassSourceName = "orion";
 
     public AnalyticsServerController(IServerProvider serverProvider)
     {

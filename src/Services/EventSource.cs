@@ -286,7 +286,7 @@ public class EventSource : IEventSource
 
             // A person with no ClassSource, or one added from another source, cannot be matched to a
             // card holder, so the check fails.
-            if (person.ClassSource?.SourceName != "orion")
+            if (person.ClassSource?.SourceName != Controllers.AnalyticsServerController.ClassSourceName)
                 return false;
 
             return Parse(person) == personID;
