@@ -40,10 +40,10 @@ namespace OrionIntegration.Auth
                 return Task.FromResult(AuthenticateResult.Fail("Not authenticated"));
                     
             context.Response.StatusCode = 200;
-            return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(GetAuthenticationTicket(user, roles.Value), AuthenticationScheme)));
+            return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(GetClaimsPrincipal(user, roles.Value), AuthenticationScheme)));
         }
 
-        private static ClaimsPrincipal GetAuthenticationTicket(ServerUser user, ServerRoles roles)
+        private static ClaimsPrincipal GetClaimsPrincipal(ServerUser user, ServerRoles roles)
         {
             return new ClaimsPrincipal(new ClaimsIdentity(new[] {
                     new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", user.UserName),

@@ -45,15 +45,15 @@ public class SettingsController : ControllerBase
         try
         {
             var result = new OrionSettings();
-            var orionparamaters = ConfigManager.CurrentConfiguration.OrionIntegration;
-            if (orionparamaters != null)
+            var orionParameters = ConfigManager.CurrentConfiguration.OrionIntegration;
+            if (orionParameters != null)
             {
                 result = new OrionSettings
                 {
-                    Host = orionparamaters.Host,
-                    Port = orionparamaters.Port.ToString(),
-                    Login = orionparamaters.Login,
-                    Password = orionparamaters.Password,
+                    Host = orionParameters.Host,
+                    Port = orionParameters.Port.ToString(),
+                    Login = orionParameters.Login,
+                    Password = orionParameters.Password,
                     IsConnected = OrionService.IsConnected,
                     IsConnecting = OrionProvider.Connector is { IsConnecting: true },
                 };
@@ -369,10 +369,10 @@ public class SettingsController : ControllerBase
         try
         {
             var result = new List<ChannelBinder>();
-            var servers = ConfigManager.CurrentConfiguration.ChannelBinders;
-            if (servers != null)
+            var binders = ConfigManager.CurrentConfiguration.ChannelBinders;
+            if (binders != null)
             {
-                result = servers.Select(x => new ChannelBinder()
+                result = binders.Select(x => new ChannelBinder()
                 {
                     ChannelMarker = x.ChannelMarker,
                     ReaderId = x.ReaderId

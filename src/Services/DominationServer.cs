@@ -215,9 +215,9 @@ namespace OrionIntegration.Services
 
             // The field is cleared before the tokens are disposed, so a Disconnect raised while
             // handlers are being removed finds an empty list.
-            var temp = _disposeOnDisconnect;
+            var subscriptions = _disposeOnDisconnect;
             _disposeOnDisconnect = Array.Empty<IDisposable>();
-            foreach (var subscription in temp)
+            foreach (var subscription in subscriptions)
             {
                 subscription.Dispose();
             }

@@ -13,9 +13,9 @@ namespace OrionIntegration.Services
     public class EventSender
     {
         /// <summary>
-        /// The two newlines end the SSE message. The name aside, no carriage return is written.
+        /// The two newlines end the SSE message.
         /// </summary>
-        private static readonly byte[] Crlf = Encoding.UTF8.GetBytes("\n\n");
+        private static readonly byte[] MessageEnd = Encoding.UTF8.GetBytes("\n\n");
         private static readonly JsonSerializerSettings JsonSerializerSettings = new JsonSerializerSettings
         {
             NullValueHandling = NullValueHandling.Ignore, Formatting = Formatting.None
@@ -31,7 +31,7 @@ namespace OrionIntegration.Services
             var eventData = Encoding.UTF8.GetBytes($"data: {dataString}");
             var response = httpContext.Response;
             await response.Body.WriteAsync(eventData, 0, eventData.Length, cancellationToken).ConfigureAwait(false);
-            await response.Body.WriteAsync(Crlf, 0, Crlf.Length, cancellationToken).ConfigureAwait(false);
+            await response.Body.WriteAsync(MessageEnd, 0, MessageEnd.Length, cancellationToken).ConfigureAwait(false);
             // Flushing after each event sends it to the client immediately instead of holding it
             // in a buffer.
             await response.Body.FlushAsync(cancellationToken).ConfigureAwait(false);

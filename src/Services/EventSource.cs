@@ -145,15 +145,15 @@ public class EventSource : IEventSource
             if (!OrionService.IsConnected)
                 return;
 
-            var videoEventsResponse = await OrionService.GetConfirmationEventsAsync(TimeoutSec);
+            var confirmationEventsResponse = await OrionService.GetConfirmationEventsAsync(TimeoutSec);
 
-            if (videoEventsResponse.Error is not null || videoEventsResponse.Result is null)
+            if (confirmationEventsResponse.Error is not null || confirmationEventsResponse.Result is null)
             {
-                Logger.LogError(ErrorHelper.GetError(videoEventsResponse, "Не удалось получить ConfirmationEvents от Ориона"));
+                Logger.LogError(ErrorHelper.GetError(confirmationEventsResponse, "Не удалось получить ConfirmationEvents от Ориона"));
                 return;
             }
 
-            foreach (var orionEvent in videoEventsResponse.Result)
+            foreach (var orionEvent in confirmationEventsResponse.Result)
             {
                 // Events older than TimeoutSec are skipped; for example, with TimeoutSec = 15, an
                 // event from 16 s ago is never confirmed or denied.

@@ -51,13 +51,13 @@ internal class EventStream(AnalyticsServer server, EventsStreamFilter filter) : 
     {
         try
         {
-            var apEvent = _eventConverter.Convert(srcEvent);
+            var analyticsEvent = _eventConverter.Convert(srcEvent);
 
             // Events from a channel with no known analyzer are dropped without any error.
-            if (apEvent is null)
+            if (analyticsEvent is null)
                 return;
 
-            NewEvent?.Invoke(this, apEvent);
+            NewEvent?.Invoke(this, analyticsEvent);
         }
         catch (Exception ex)
         {

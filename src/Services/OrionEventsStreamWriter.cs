@@ -110,9 +110,9 @@ public class OrionEventsStreamWriter : IOrionEventStreamWriter, IDisposable
         await response.Body.FlushAsync(cancellationToken).ConfigureAwait(false);
         // A null item comes back when no event arrives within 10 seconds, and the connection state
         // is checked at that point.
-        await foreach (var x in EventsPusher.ObserveOrion(TimeSpan.FromSeconds(10), cancellationToken).ConfigureAwait(false))
+        await foreach (var orionEvent in EventsPusher.ObserveOrion(TimeSpan.FromSeconds(10), cancellationToken).ConfigureAwait(false))
         {
-            if (x == null)
+            if (orionEvent == null)
             {
                 // An idle period with the service disconnected ends the stream with an exception;
                 // while connected, waiting just continues.
@@ -125,14 +125,14 @@ public class OrionEventsStreamWriter : IOrionEventStreamWriter, IDisposable
             // copy of an event.
             foreach (string marker in markers.Intersect(_configMarkers))
             {
-                if (AcceptEvent(x, marker))
+                if (AcceptEvent(orionEvent, marker))
                 {
                     await EventSender.SendEventsAsync(new OrionChannelsEvent()
                     {
                         Event = new TOrionEvent
                         {
                             Description = _eventTypes
-                                .FirstOrDefault(t => x.EventTypeId == t.Key).Value
+                                .FirstOrDefault(t => orionEvent.EventTypeId == t.Key).Value
                         },
                         Marker = marker
                     }, _httpContext, cancellationToken).ConfigureAwait(false);

@@ -235,14 +235,14 @@ namespace OrionIntegration.Services
             // Server time is used so that the window does not depend on the local clock. When the
             // time call fails, Result still holds the value the response was built with.
             var serverTime = await GetServerTimeAsync();
-            // Despite the names, endTime is the earlier bound. With timeoutSec 30 and a server
-            // time of 12:00:30, events are requested from 12:00:00 to 12:00:30.
-            var endTime = serverTime.Result - TimeSpan.FromSeconds(timeoutSec);
-            var begTime = serverTime.Result;
+            // With timeoutSec 30 and a server time of 12:00:30, events are requested from
+            // 12:00:00 to 12:00:30.
+            var beginTime = serverTime.Result - TimeSpan.FromSeconds(timeoutSec);
+            var endTime = serverTime.Result;
             // Only events of type 34 are requested, which the constant names as events waiting for
             // confirmation.
             var eventType = new TEventType { Id = (int)ConfirmationWaitingEventId };
-            var response = await client.GetEventsAsync(endTime, begTime, new []{eventType},
+            var response = await client.GetEventsAsync(beginTime, endTime, new []{eventType},
                 0, 0, null, null, null, null, _token);
             return new OrionResponse<TEvent[]>(response.@return.OperationResult, response.@return.ServiceError?.InnerExceptionMessage);
         }
@@ -253,10 +253,10 @@ namespace OrionIntegration.Services
             if (client == null)
                 return new OrionResponse<TEvent[]>(null, "Орион не подключен");
             var serverTime = await GetServerTimeAsync();
-            var endTime = serverTime.Result - TimeSpan.FromSeconds(timeoutSec);
-            var begTime = serverTime.Result;
+            var beginTime = serverTime.Result - TimeSpan.FromSeconds(timeoutSec);
+            var endTime = serverTime.Result;
             // A null type filter asks for events of every type in the window.
-            var response = await client.GetEventsAsync(endTime, begTime, null,
+            var response = await client.GetEventsAsync(beginTime, endTime, null,
                 0, 0, null, null, null, null, _token);
             return new OrionResponse<TEvent[]>(response.@return.OperationResult, response.@return.ServiceError?.InnerExceptionMessage);
         }
@@ -291,10 +291,10 @@ namespace OrionIntegration.Services
                 throw new Exception("Орион не подключен");
             }
             // Same request as ConfirmAsync except that it sends command 9.
-            var task = await Client.ControlItemsAsync(_token, new[]{new TItem{ItemId = itemId, ItemType = "ACCESSPOINT", ComputerId = computerId}},
+            var controlItemsResponse = await Client.ControlItemsAsync(_token, new[]{new TItem{ItemId = itemId, ItemType = "ACCESSPOINT", ComputerId = computerId}},
                 AccessDenialCommand, 1, personId, 0);
             Logger.LogTrace("Denial to Orion sent");
-            return new OrionResponse<bool>(task.@return.Success, task.@return.ServiceError?.InnerExceptionMessage);
+            return new OrionResponse<bool>(controlItemsResponse.@return.Success, controlItemsResponse.@return.ServiceError?.InnerExceptionMessage);
         }
 
         public async Task<OrionResponse<IReadOnlyList<OptionType>>> GetReaderItemsAsync()
@@ -369,11 +369,11 @@ namespace OrionIntegration.Services
                 throw new Exception("Орион не подключен");
             }
             var response = await Client.GetSectionsAsync(false, _token);
-            var deviceItems = response.@return.OperationResult.Select(x => new OptionType()
+            var sectionItems = response.@return.OperationResult.Select(x => new OptionType()
             {
                 Id = x.Id, Name = x.Name
             }).ToList();
-            return new OrionResponse<IReadOnlyList<OptionType>>(deviceItems, response.@return.ServiceError?.InnerExceptionMessage);
+            return new OrionResponse<IReadOnlyList<OptionType>>(sectionItems, response.@return.ServiceError?.InnerExceptionMessage);
         }
             
         public async Task<OrionResponse<IReadOnlyList<OptionType>>> GetSectionGroupsAsync()
@@ -383,11 +383,11 @@ namespace OrionIntegration.Services
                 throw new Exception("Орион не подключен");
             }
             var response = await Client.GetSectionsGroupsAsync(false, _token);
-            var deviceItems = response.@return.OperationResult.Select(x => new OptionType()
+            var sectionGroupItems = response.@return.OperationResult.Select(x => new OptionType()
             {
                 Id = x.Id, Name = x.Name
             }).ToList();
-            return new OrionResponse<IReadOnlyList<OptionType>>(deviceItems, response.@return.ServiceError?.InnerExceptionMessage);
+            return new OrionResponse<IReadOnlyList<OptionType>>(sectionGroupItems, response.@return.ServiceError?.InnerExceptionMessage);
         }
 
         public IReadOnlyList<OptionType> GetItemTypes()
@@ -435,11 +435,11 @@ namespace OrionIntegration.Services
                 throw new Exception("Орион не подключен");
             }
             var response = await Client.GetEntryPointsAsync(0,0, _token);
-            var computerItems = response.@return.OperationResult.Select(x => new OptionType()
+            var entryPointItems = response.@return.OperationResult.Select(x => new OptionType()
             {
                 Id = x.Id, Name = x.Name
             }).ToList();
-            return new OrionResponse<IReadOnlyList<OptionType>>(computerItems, response.@return.ServiceError?.InnerExceptionMessage);
+            return new OrionResponse<IReadOnlyList<OptionType>>(entryPointItems, response.@return.ServiceError?.InnerExceptionMessage);
         }
 
         public async Task<OrionResponse<IReadOnlyList<OptionType>>> GetAccessZonesAsync()
@@ -449,11 +449,11 @@ namespace OrionIntegration.Services
                 throw new Exception("Орион не подключен");
             }
             var response = await Client.GetAccessZonesAsync(_token);
-            var computerItems = response.@return.OperationResult.Select(x => new OptionType()
+            var accessZoneItems = response.@return.OperationResult.Select(x => new OptionType()
             {
                 Id = x.Id, Name = x.Name
             }).ToList();
-            return new OrionResponse<IReadOnlyList<OptionType>>(computerItems, response.@return.ServiceError?.InnerExceptionMessage);
+            return new OrionResponse<IReadOnlyList<OptionType>>(accessZoneItems, response.@return.ServiceError?.InnerExceptionMessage);
         }
 
         /// <summary>

@@ -89,11 +89,11 @@ namespace OrionIntegration.Services
                 throw new ArgumentNullException(nameof(filter.Channels));
             }
 
-            var macroEventsFilter = ToFaceIdentifiedFilter(filter.Channels);
+            var faceIdentifiedFilter = ToFaceIdentifiedFilter(filter.Channels);
 
             // A filter with no channels is ignored rather than stopping the current stream, so an
             // empty channel list leaves the previous filter running.
-            if (macroEventsFilter.IsEmpty())
+            if (faceIdentifiedFilter.IsEmpty())
             {
                 return;
             }
@@ -107,7 +107,7 @@ namespace OrionIntegration.Services
                 _filterProcessingTask = ApplyFiltersAsync();
             }
 
-            _streamFilterOperations.Writer.TryWrite(macroEventsFilter);
+            _streamFilterOperations.Writer.TryWrite(faceIdentifiedFilter);
         }
 
         /// <summary>

@@ -154,17 +154,17 @@ namespace OrionIntegration.Types
             Uri uri;
             // Port 0 becomes -1, which makes UriBuilder leave the port out and use the scheme
             // default.
-            var albPort = port == 0 ? -1 : port;
+            var uriPort = port == 0 ? -1 : port;
             try
             {
-                var uriBuilder = new UriBuilder(scheme, host, albPort);
+                var uriBuilder = new UriBuilder(scheme, host, uriPort);
                 uri = uriBuilder.Uri;
             }
             catch
             {
                 // UriBuilder throws for host text it cannot accept; that text then goes into the
                 // path, with an empty host.
-                var uriBuilder = new UriBuilder(scheme, "", albPort, host);
+                var uriBuilder = new UriBuilder(scheme, "", uriPort, host);
                 uri = uriBuilder.Uri;
             }
             return new Marker(uri) {OriginalHost = host};
