@@ -22,7 +22,7 @@ namespace OrionIntegration.Auth
 
         public static ServerRoles? ParseRole(this string role)
         {
-            return Enum.TryParse(role, out ServerRoles roles) ? (ServerRoles?)roles : null;
+            return Enum.TryParse(role, out ServerRoles roles) ? roles : null;
         }
 
         public static ServerRoles? GetUserRole(this IConfigurationManager configurationManager,

@@ -209,7 +209,6 @@ public class AnalyticsServer : NotifyObject, IAnalyticsServer
                 parameters.User = ServerUser;
             }
 
-            await Task.CompletedTask;
             return true;
         }
         catch (Exception e)

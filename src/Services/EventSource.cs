@@ -170,9 +170,8 @@ public class EventSource : IEventSource
                 // Each request gets its own deadline. When it passes, the matching loop ends and
                 // the request is denied.
                 var cts = new CancellationTokenSource(TimeoutSec * 1000);
-                var token = cts.Token;
 
-                TryConfirm(orionEvent, token);
+                TryConfirm(orionEvent, cts.Token);
             }
         }
         catch (Exception)

@@ -46,7 +46,7 @@ namespace OrionIntegration.Services
             {
                 // A reconnect must not let the old timer extend a token against the client that is
                 // about to be replaced.
-                if (_tokenTimer.Enabled == true)
+                if (_tokenTimer.Enabled)
                 {
                     _tokenTimer.Enabled = false;
                 }
@@ -71,7 +71,7 @@ namespace OrionIntegration.Services
                 // Started without awaiting, so the watcher runs in the background for as long as
                 // the connection lasts. When it ends for any reason, CheckAsync disconnects, unless
                 // a later connection has replaced its checker.
-                CheckAsync(Checker, isReachable).GetAwaiter();
+                _ = CheckAsync(Checker, isReachable);
                  
                 
                 // The timer is armed before the token arrives. A tick that comes first would try
@@ -241,7 +241,7 @@ namespace OrionIntegration.Services
             var endTime = serverTime.Result;
             // Only events of type 34 are requested, which the constant names as events waiting for
             // confirmation.
-            var eventType = new TEventType { Id = (int)ConfirmationWaitingEventId };
+            var eventType = new TEventType { Id = ConfirmationWaitingEventId };
             var response = await client.GetEventsAsync(beginTime, endTime, new []{eventType},
                 0, 0, null, null, null, null, _token);
             return new OrionResponse<TEvent[]>(response.@return.OperationResult, response.@return.ServiceError?.InnerExceptionMessage);
@@ -275,10 +275,9 @@ namespace OrionIntegration.Services
             {
                 throw new Exception("Орион не подключен");
             }
-            ControlItemsResponse controlItemsResponse = null;
             // Command 8 is sent for the single access point doorId on computerId, on behalf of
             // personId.
-            controlItemsResponse = await Client.ControlItemsAsync(_token, new[]{new TItem{ItemId = doorId, ItemType = "ACCESSPOINT", ComputerId = computerId}},
+            var controlItemsResponse = await Client.ControlItemsAsync(_token, new[]{new TItem{ItemId = doorId, ItemType = "ACCESSPOINT", ComputerId = computerId}},
                 AccessConfirmationCommand, 1, personId, 0);
             Logger.LogTrace("Confirmation to Orion sent");
             return new OrionResponse<bool>(controlItemsResponse.@return.Success, controlItemsResponse.@return.ServiceError?.InnerExceptionMessage);

@@ -25,7 +25,6 @@ namespace OrionIntegration.Services
         /// </summary>
         public async Task<bool> StartCheckingOrionStatusAsync(ConnectHandler connect, bool status, ILogger logger)
         {
-            var currentStatus = status;
             bool connectStatus;
             do
             {
@@ -35,7 +34,7 @@ namespace OrionIntegration.Services
                 {
                     return false;
                 }
-            } while (currentStatus == connectStatus);
+            } while (status == connectStatus);
 
             return true;
         }
