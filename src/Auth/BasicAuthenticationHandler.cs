@@ -46,8 +46,8 @@ namespace OrionIntegration.Auth
         private static ClaimsPrincipal GetClaimsPrincipal(ServerUser user, ServerRoles roles)
         {
             return new ClaimsPrincipal(new ClaimsIdentity(new[] {
-                    new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", user.UserName),
-                    new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", roles.AsString())
+                    new Claim(ClaimTypes.Name, user.UserName),
+                    new Claim(ClaimTypes.Role, roles.AsString())
                 }, AuthenticationScheme));
         }
     }

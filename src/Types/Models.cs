@@ -1,8 +1,7 @@
 namespace OrionIntegration.Types;
 
-/// <summary>
-/// Request and response models of the access-control, analytics and video routes.
-/// </summary>
+// Request and response models of the access-control, analytics and video routes.
+
 /// <summary>
 /// The access-control server's address and credentials, in the same form as the other servers'.
 /// </summary>
